@@ -77,6 +77,13 @@ namespace XlsToXml
         private static void ReadValues(XmlElement lpValues, Range cells)
         {
             object objValues = cells.get_Value(Microsoft.Office.Interop.Excel.XlRangeValueDataType.xlRangeValueDefault);
+            if (objValues != null && (objValues is object[,]) == false)
+            {
+                // 只有一个单元格时返回的不是数组
+                object[,] lpOne = (object[,])Array.CreateInstance(typeof(object), new int[] { 1, 1 }, new int[] { 1, 1 });
+                lpOne[1, 1] = objValues;
+                objValues = lpOne;
+            }
             if (objValues is object[,])
             {
                 object[,] lpArray = objValues as object[,];
@@ -105,8 +112,8 @@ namespace XlsToXml
                                 }
                                 XmlElement lpValue = lpValues.OwnerDocument.CreateElement("value");
                                 lpValues.AppendChild(lpValue);
-                                lpValue.SetAttribute("column", j.ToString());
-                                lpValue.SetAttribute("row", i.ToString());
+                                lpValue.SetAttribute("column", (cells.Column + j - 1).ToString());
+                                lpValue.SetAttribute("row", (cells.Row + i - 1).ToString());
                                 lpValue.SetAttribute("text", value);
                             }
                         }
@@ -150,8 +157,8 @@ namespace XlsToXml
                             // 保存该单元格的值
                             XmlElement lpCell = lpCells.OwnerDocument.CreateElement("cell");
                             lpCells.AppendChild(lpCell);
-                            lpCell.SetAttribute("column", j.ToString());
-                            lpCell.SetAttribute("row", i.ToString());
+                            lpCell.SetAttribute("column", (cells.Column + j - 1).ToString());
+                            lpCell.SetAttribute("row", (cells.Row + i - 1).ToString());
                             lpCell.SetAttribute("mergecolumn", width.ToString());
                             lpCell.SetAttribute("mergerow", height.ToString());
                             lpCell.SetAttribute("height", cell.Height.ToString());
@@ -283,7 +290,12 @@ namespace XlsToXml
             {
                 row = 1;
             }
-            return ((char)(column + 65 - 1)).ToString() + row.ToString();
+            string letters = "";
+            for (; column > 0; column = (column - 1) / 26)
+            {
+                letters = ((char)((column - 1) % 26 + 65)).ToString() + letters;
+            }
+            return letters + row.ToString();
         }
         #endregion
         #region xmlToXls
@@ -324,7 +336,7 @@ namespace XlsToXml
                 }
                 else
                 {
-                    worksheet = newBook.Worksheets.Add(missing, missing, 1, missing) as Worksheet;
+                    worksheet = newBook.Worksheets.Add(missing, newBook.Worksheets.get_Item(newBook.Worksheets.Count), 1, missing) as Worksheet;
                 }
                 // 设置单元格属性
 
@@ -356,6 +368,8 @@ namespace XlsToXml
                     data.row = int.Parse(valueNode.Attributes["row"].Value);
                     data.text = valueNode.Attributes["text"].Value;
                     Microsoft.Office.Interop.Excel.Range cell = worksheet.Cells[data.row, data.column] as Microsoft.Office.Interop.Excel.Range;
+                    // 对齐方式在value上没有时取同一位置的cell上的
+                    XmlNode alignNode = cellsNode.SelectSingleNode(string.Format("cell[@column='{0}' and @row='{1}']", data.column, data.row));
 
                     cell.set_Value(missing, data.text);
 
@@ -363,7 +377,7 @@ namespace XlsToXml
                     string strVerticalAlign = "center";
                     try
                     {
-                        strVerticalAlign = valueNode.Attributes["verticalalignment"].Value;
+                        strVerticalAlign = (valueNode.Attributes["verticalalignment"] ?? alignNode.Attributes["verticalalignment"]).Value;
                     }
                     catch
                     { }
@@ -382,7 +396,7 @@ namespace XlsToXml
                     string strHAlign = "center";
                     try
                     {
-                        strHAlign = valueNode.Attributes["horizontalalignment"].Value;
+                        strHAlign = (valueNode.Attributes["horizontalalignment"] ?? alignNode.Attributes["horizontalalignment"]).Value;
                     }
                     catch
                     { }

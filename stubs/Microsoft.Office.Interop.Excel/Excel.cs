@@ -137,15 +137,21 @@ namespace Microsoft.Office.Interop.Excel
             return new Worksheet(book.GetSheetAt(Convert.ToInt32(Index) - 1));
         }
 
+        // 新工作表放在After之后或Before之前，都缺省时放在活动工作表之前，并成为活动工作表
         public object Add(object Before, object After, object Count, object Type)
         {
-            return new Worksheet(book.CreateSheet("Sheet" + (book.NumberOfSheets + 1)));
+            int index = After is Worksheet ? book.GetSheetIndex(((Worksheet)After).sheet) + 1
+                : Before is Worksheet ? book.GetSheetIndex(((Worksheet)Before).sheet) : book.ActiveSheetIndex;
+            ISheet sheet = book.CreateSheet("Sheet" + (book.NumberOfSheets + 1));
+            book.SetSheetOrder(sheet.SheetName, index);
+            book.SetActiveSheet(index);
+            return new Worksheet(sheet);
         }
     }
 
     public class Worksheet
     {
-        private readonly ISheet sheet;
+        internal readonly ISheet sheet;
 
         internal Worksheet(ISheet sheet)
         {
@@ -157,22 +163,26 @@ namespace Microsoft.Office.Interop.Excel
             get { return sheet.SheetName; }
         }
 
-        // 从A1到最后一个有单元格的行和列
+        // 从第一个到最后一个有单元格的行和列，空表为A1
         public Range UsedRange
         {
             get
             {
+                int firstRow = int.MaxValue;
+                int firstColumn = int.MaxValue;
                 int lastRow = 0;
                 int lastColumn = 0;
                 foreach (IRow row in sheet)
                 {
                     if (row.LastCellNum > 0)
                     {
+                        firstRow = Math.Min(firstRow, row.RowNum);
+                        firstColumn = Math.Min(firstColumn, row.FirstCellNum);
                         lastRow = Math.Max(lastRow, row.RowNum);
                         lastColumn = Math.Max(lastColumn, row.LastCellNum - 1);
                     }
                 }
-                return new Range(sheet, 0, 0, lastRow, lastColumn);
+                return firstRow == int.MaxValue ? new Range(sheet, 0, 0, 0, 0) : new Range(sheet, firstRow, firstColumn, lastRow, lastColumn);
             }
         }
 
@@ -218,6 +228,17 @@ namespace Microsoft.Office.Interop.Excel
                 int columns = area.LastColumn - area.FirstColumn + 1;
                 return countBy == 'R' ? rows : countBy == 'C' ? columns : rows * columns;
             }
+        }
+
+        // 第一个单元格的行号和列号，从1开始
+        public int Row
+        {
+            get { return area.FirstRow + 1; }
+        }
+
+        public int Column
+        {
+            get { return area.FirstColumn + 1; }
         }
 
         public Range Rows
@@ -326,7 +347,7 @@ namespace Microsoft.Office.Interop.Excel
             sheet.AddMergedRegion(area);
         }
 
-        // 区域内所有值，下标从1开始；空单元格为null
+        // 区域内所有值，下标从1开始；空单元格为null；只有一个单元格时返回它的值
         public object get_Value(object RangeValueDataType)
         {
             int rows = area.LastRow - area.FirstRow + 1;
@@ -344,7 +365,7 @@ namespace Microsoft.Office.Interop.Excel
                     }
                 }
             }
-            return values;
+            return values.Length == 1 ? values[1, 1] : values;
         }
 
         public void set_Value(object RangeValueDataType, object value)

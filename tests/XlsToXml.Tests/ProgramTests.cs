@@ -58,7 +58,9 @@ namespace XlsToXml.Tests
             XElement[] sheets = root.Elements("sheet").ToArray();
             Assert.Equal(new[] { "数据", "Other" }, sheets.Select(sheet => (string)sheet.Attribute("name")));
             Assert.Equal(new[] { "1,1,标题", "1,3,左", "3,3,42.5" }, sheets[0].Element("values").Elements().Select(value => Attrs(value, "column", "row", "text")));
+            // 数据不从A1开始的工作表保留原来的行列
             Assert.Equal(new[] { "2,2,7" }, sheets[1].Element("values").Elements().Select(value => Attrs(value, "column", "row", "text")));
+            Assert.Equal(new[] { "2,2,1,1" }, sheets[1].Element("cells").Elements().Select(cell => Attrs(cell, "column", "row", "mergecolumn", "mergerow")));
             // 合并区域只输出左上角单元格
             Assert.Equal(new[] { "1,1,3,2,center", "1,3,1,1,left", "2,3,1,1,center", "3,3,1,1,center" },
                 sheets[0].Element("cells").Elements().Select(cell => Attrs(cell, "column", "row", "mergecolumn", "mergerow", "horizontalalignment")));
@@ -72,14 +74,17 @@ namespace XlsToXml.Tests
                 "<root><sheet name=\"Sheet1\"><values>" +
                 "<value column=\"1\" row=\"1\" text=\"标题\" />" +
                 "<value column=\"2\" row=\"3\" text=\"42.5\" horizontalalignment=\"right\" verticalalignment=\"top\" />" +
-                "</values><cells><cell column=\"1\" row=\"1\" mergecolumn=\"3\" mergerow=\"2\" height=\"15\" width=\"48\" /></cells></sheet></root>");
+                "</values><cells><cell column=\"1\" row=\"1\" mergecolumn=\"3\" mergerow=\"2\" height=\"15\" width=\"48\" /></cells></sheet>" +
+                "<sheet name=\"Sheet2\"><values><value column=\"27\" row=\"1\" text=\"宽\" /></values><cells>" +
+                "<cell column=\"27\" row=\"1\" mergecolumn=\"2\" mergerow=\"1\" height=\"15\" width=\"48\" horizontalalignment=\"left\" verticalalignment=\"top\" /></cells></sheet></root>");
             string xls = Path.Combine(dir, "out.xls");
 
             Run("1", xml, xls);
 
             using (FileStream stream = File.OpenRead(xls))
             {
-                ISheet sheet = new HSSFWorkbook(stream).GetSheetAt(0);
+                HSSFWorkbook book = new HSSFWorkbook(stream);
+                ISheet sheet = book.GetSheetAt(0);
                 Assert.Equal("A1:C2", sheet.GetMergedRegion(0).FormatAsString());
                 Assert.Equal("标题", sheet.GetRow(0).GetCell(0).StringCellValue);
                 Assert.Equal(HorizontalAlignment.Center, sheet.GetRow(0).GetCell(0).CellStyle.Alignment);
@@ -87,6 +92,13 @@ namespace XlsToXml.Tests
                 Assert.Equal("42.5", cell.StringCellValue);
                 Assert.Equal(HorizontalAlignment.Right, cell.CellStyle.Alignment);
                 Assert.Equal(VerticalAlignment.Top, cell.CellStyle.VerticalAlignment);
+                // 第二个工作表在第一个之后；Z列以后的合并；对齐方式取自cell
+                ISheet second = book.GetSheetAt(1);
+                Assert.Equal("AA1:AB1", second.GetMergedRegion(0).FormatAsString());
+                ICell wide = second.GetRow(0).GetCell(26);
+                Assert.Equal("宽", wide.StringCellValue);
+                Assert.Equal(HorizontalAlignment.Left, wide.CellStyle.Alignment);
+                Assert.Equal(VerticalAlignment.Top, wide.CellStyle.VerticalAlignment);
             }
         }
 
