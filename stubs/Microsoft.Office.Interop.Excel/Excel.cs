@@ -1,6 +1,6 @@
 // Stand-in for Excel's interop assembly (Microsoft.Office.Interop.Excel): Excel can't run here,
-// so these classes work on the files themselves through NPOI, with only the members Dig01.cs calls.
-// Excel互操作程序集的替身：不启动Excel，通过NPOI直接读写文件，只含Dig01.cs用到的成员。
+// so these classes work on the files themselves through NPOI, with only the members Program.cs calls.
+// Excel互操作程序集的替身：不启动Excel，通过NPOI直接读写文件，只含Program.cs用到的成员。
 using System;
 using System.Collections.Generic;
 using System.IO;
