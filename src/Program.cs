@@ -146,10 +146,10 @@ namespace XlsToXml
                                 {
                                     if (m != 1 || n != 1)
                                     {
-                                        string key2 = string.Concat((i + m - 1).ToString(), ",", (j + n - 1).ToString());
-                                        if (!filteredCells.Contains(key2))
+                                        string mergedKey = string.Concat((i + m - 1).ToString(), ",", (j + n - 1).ToString());
+                                        if (!filteredCells.Contains(mergedKey))
                                         {
-                                            filteredCells.Add(key2);
+                                            filteredCells.Add(mergedKey);
                                         }
                                     }
                                 }
@@ -196,12 +196,12 @@ namespace XlsToXml
         private static void xlsToXml(XmlElement lpSheet, Worksheet sheet)
         {
             lpSheet.SetAttribute("name", sheet.Name);
-            Range alReadusedRange = sheet.UsedRange as Range;
+            Range usedRange = sheet.UsedRange as Range;
             XmlElement lpValues = lpSheet.OwnerDocument.CreateElement("values");
-            ReadValues(lpValues, alReadusedRange);
+            ReadValues(lpValues, usedRange);
             lpSheet.AppendChild(lpValues);
             XmlElement lpCells = lpSheet.OwnerDocument.CreateElement("cells");
-            ReadCells(lpCells, alReadusedRange);
+            ReadCells(lpCells, usedRange);
             lpSheet.AppendChild(lpCells);
         }
 
@@ -340,7 +340,7 @@ namespace XlsToXml
                 }
                 // 设置单元格属性
 
-                List<XmlCellData> list = new List<XmlCellData>();
+                List<XmlCellData> cellDataList = new List<XmlCellData>();
                 XmlNode cellsNode = sheetNode.SelectSingleNode("cells");
                 foreach (XmlNode cellNode in cellsNode.SelectNodes("cell"))
                 {
@@ -356,10 +356,10 @@ namespace XlsToXml
                         Range range = worksheet.get_Range(GetRange(data.column, data.row), GetRange(data.column + data.mergecolumn - 1, data.row + data.mergerow - 1));
                         range.Merge(0);
                     }
-                    list.Add(data);
+                    cellDataList.Add(data);
                 }
                 // 添加单元格数据
-                List<XmlCellValue> list2 = new List<XmlCellValue>();
+                List<XmlCellValue> cellValueList = new List<XmlCellValue>();
                 XmlNode valuesNode = sheetNode.SelectSingleNode("values");
                 foreach (XmlNode valueNode in valuesNode.SelectNodes("value"))
                 {
@@ -413,7 +413,7 @@ namespace XlsToXml
                         cell.HorizontalAlignment = Microsoft.Office.Interop.Excel.XlHAlign.xlHAlignCenter;
                     }
                     #endregion
-                    list2.Add(data);
+                    cellValueList.Add(data);
                 }
             }
             appXls.ActiveWorkbook.SaveAs(xlsFile, Microsoft.Office.Interop.Excel.XlFileFormat.xlExcel8, missing, missing, false, false, Microsoft.Office.Interop.Excel.XlSaveAsAccessMode.xlNoChange, missing, missing, missing, missing, missing);
