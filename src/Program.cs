@@ -51,15 +51,12 @@ namespace XlsToXml
             wApp = new Microsoft.Office.Interop.Excel.Application();
             wApp.Visible = false;
 
-            object missing = System.Reflection.Missing.Value;
-
             // 打开Excel文档
             try
             {
                 // 打开Excel文档
                 Console.Write("\r\n准备打开EXCEL，请稍等...");
                 wBook = wApp.Workbooks.Open(FileName, 1, false, 5, "", "", false, Microsoft.Office.Interop.Excel.XlPlatform.xlWindows, "", true, false, 0, true, false, false);
-                Microsoft.Office.Interop.Excel.XlFileFormat fft = wBook.FileFormat;
                 return true;
             }
             catch
@@ -196,7 +193,7 @@ namespace XlsToXml
         private static void xlsToXml(XmlElement lpSheet, Worksheet sheet)
         {
             lpSheet.SetAttribute("name", sheet.Name);
-            Range usedRange = sheet.UsedRange as Range;
+            Range usedRange = sheet.UsedRange;
             XmlElement lpValues = lpSheet.OwnerDocument.CreateElement("values");
             ReadValues(lpValues, usedRange);
             lpSheet.AppendChild(lpValues);
@@ -243,7 +240,7 @@ namespace XlsToXml
             XmlElement lpRoot = lpXmlDoc.CreateElement("root");
             lpXmlDoc.AppendChild(lpRoot);
 
-            Sheets sheets = wbActive.Worksheets as Sheets;
+            Sheets sheets = wbActive.Worksheets;
             int count = sheets.Count;
             for (int i = 1; i <= count; i++)
             {

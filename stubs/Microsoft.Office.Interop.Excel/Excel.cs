@@ -9,13 +9,12 @@ using NPOI.HSSF.UserModel;
 using NPOI.SS;
 using NPOI.SS.UserModel;
 using NPOI.SS.Util;
-using NPOI.XSSF.UserModel;
 
 namespace Microsoft.Office.Interop.Excel
 {
     public enum XlPlatform { xlWindows = 2 }
 
-    public enum XlFileFormat { xlOpenXMLWorkbook = 51, xlExcel8 = 56 }
+    public enum XlFileFormat { xlExcel8 = 56 }
 
     public enum XlRangeValueDataType { xlRangeValueDefault = 10 }
 
@@ -86,11 +85,6 @@ namespace Microsoft.Office.Interop.Excel
         internal Workbook(IWorkbook book)
         {
             this.book = book;
-        }
-
-        public XlFileFormat FileFormat
-        {
-            get { return book is XSSFWorkbook ? XlFileFormat.xlOpenXMLWorkbook : XlFileFormat.xlExcel8; }
         }
 
         public Sheets Worksheets
