@@ -290,7 +290,7 @@ namespace XlsToXml
             string letters = "";
             for (; column > 0; column = (column - 1) / 26)
             {
-                letters = ((char)((column - 1) % 26 + 65)).ToString() + letters;
+                letters = ((char)('A' + (column - 1) % 26)).ToString() + letters;
             }
             return letters + row.ToString();
         }
